@@ -54,11 +54,11 @@ namespace Logs {
       var coll = HttpUtility.ParseQueryString(context.Request.Url.Query, Encoding.GetEncoding("utf-8"));
       var content = coll.Get("content");
       var today = DateTime.Now.ToString("yyyyMMdd");
-      if (!Directory.Exists(today)) {
-        Directory.CreateDirectory(today);
-      }
       try
       {
+        if (!Directory.Exists(today)) {
+          Directory.CreateDirectory(today);
+        }
         // One lock serializes all file writes, so appends from concurrent requests to the same job
         // log never interleave.
         lock (obj)
@@ -82,6 +82,11 @@ namespace Logs {
             }
           }
         }
+      }
+      catch (Exception)
+      {
+        // A name the disk can't take, or a disk error, fails this request alone.
+        context.Response.StatusCode = 500;
       }
       finally{
         using (var sw = new StreamWriter(context.Response.OutputStream, Encoding.UTF8)) {

@@ -53,9 +53,9 @@ namespace Logs.Tests {
       this.fixture = fixture;
     }
 
-    private static void Get (string query) {
+    private static void Get (string query, HttpStatusCode status = HttpStatusCode.OK) {
       using (var reply = client.GetAsync("http://127.0.0.1:1500/" + query).Result) {
-        Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
+        Assert.Equal(status, reply.StatusCode);
         Assert.Equal("处理结果,Hello world<br/>", reply.Content.ReadAsStringAsync().Result.TrimStart('\uFEFF'));
       }
     }
@@ -66,6 +66,7 @@ namespace Logs.Tests {
 
     [Fact]
     public void LogJobAppendsEachContentAsALine () {
+      Get("?workId=no/such&content=x", HttpStatusCode.InternalServerError);
       Get("?workId=job1&content=first");
       Get("?workId=job1&content=%E4%BD%A0%E5%A5%BD");
       Assert.Equal(new[] { "first", "你好" }, File.ReadAllLines(Assert.Single(Find("job1.txt"))));
