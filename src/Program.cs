@@ -20,12 +20,12 @@ namespace Logs {
           Console.WriteLine("服务启动失败...");
           break;
         }
-        int a, b, c;
+        int minWorkerThreads, completionPortThreads, maxWorkerThreads;
         Console.WriteLine("服务器启动成功.......");
-        ThreadPool.GetMaxThreads(out c, out b);
-        ThreadPool.GetMinThreads(out a, out b);
-        Console.WriteLine("最大线程数：{0}", c);
-        Console.WriteLine("最小空闲线程数：{0}", a);
+        ThreadPool.GetMaxThreads(out maxWorkerThreads, out completionPortThreads);
+        ThreadPool.GetMinThreads(out minWorkerThreads, out completionPortThreads);
+        Console.WriteLine("最大线程数：{0}", maxWorkerThreads);
+        Console.WriteLine("最小空闲线程数：{0}", minWorkerThreads);
         Console.WriteLine("\n\n等待客户连接中。。。。");
         // This loop never exits, so Console.ReadKey is reached only after startup fails.
         while (true) {
