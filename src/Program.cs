@@ -7,7 +7,7 @@ using System.Web;
 
 namespace Logs {
   internal class Program {
-    private static readonly object obj = new object();
+    private static readonly object writeLock = new object();
 
     private static void Main (string[] args) {
       var http = new HttpListener();
@@ -61,7 +61,7 @@ namespace Logs {
         }
         // One lock serializes all file writes, so appends from concurrent requests to the same job
         // log never interleave.
-        lock (obj)
+        lock (writeLock)
         {
           if (string.IsNullOrEmpty(reportName))
           {
